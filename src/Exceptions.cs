@@ -1,0 +1,16 @@
+using System;
+
+namespace Spycheck
+{
+    public class NoTbControllersFoundException : Exception
+    {
+    }
+
+    public class WinRestartPendingException : Exception
+    {
+    }
+
+    public class TbPowerManControllerNotSupportedException : Exception
+    {
+    }
+}
