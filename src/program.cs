@@ -128,6 +128,7 @@ namespace Spycheck
                     catch (Exception)
                     {
                         MessageBox.Show(uiStrings["MsgBoxReportGenError"].ToString(), "Spycheck", MessageBoxButton.OK, MessageBoxImage.Error);
+                        tabControl.SelectedItem = tabBeforeEnablingPower;
                         return;
                     }
                 }));
