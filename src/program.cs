@@ -313,7 +313,7 @@ namespace Spycheck
             uiStrings = new ResourceDictionary();
             // The selected item is always one of the LangSupport keys, since the combo box is
             // filled only from them.
-            uiStrings.Source = LangSupport.Languages[this.cmbLanguage.SelectedItem.ToString()]; ;
+            uiStrings.Source = LangSupport.Languages[this.cmbLanguage.SelectedItem.ToString()];
             this.Resources.MergedDictionaries.Add(uiStrings);
             tabControl.SelectedItem = tabLicense;
         }
