@@ -53,10 +53,8 @@ namespace Spycheck
 
             // "#106" asks LoadImage for resource ordinal 106 from the executable (hinst is zero),
             // type 1 is an icon, sized to the system small icon.
-            var source = Imaging.CreateBitmapSourceFromHIcon(LoadImage(IntPtr.Zero, "#106", 1, (int)SystemParameters.SmallIconWidth, (int)SystemParameters.SmallIconHeight, 0),
-                                                             System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
-
-            imgBtnInstallDriver.Source = source;
+            imgBtnInstallDriver.Source = Imaging.CreateBitmapSourceFromHIcon(LoadImage(IntPtr.Zero, "#106", 1, (int)SystemParameters.SmallIconWidth, (int)SystemParameters.SmallIconHeight, 0),
+                                                                             System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
         }
 
         /// <summary>
@@ -199,10 +197,9 @@ namespace Spycheck
                     tabBeforeEnablingPower = tabControl.SelectedItem;
                     tabControl.SelectedItem = tabDetecting;
                     var del = new enablePowerDelegate(TbPowerManUtil.EnablePower);
-                    AsyncCallback cb = new AsyncCallback(EnablePowerCallback);
                     // Runs on a thread-pool thread so the UI stays responsive while the Detecting
                     // tab is shown.
-                    del.BeginInvoke(cb, null);
+                    del.BeginInvoke(EnablePowerCallback, null);
 
                     return;
                 }
