@@ -121,13 +121,11 @@ namespace Spycheck
                     catch (NoTbControllersFoundException)
                     {
                         tabControl.SelectedItem = tabTbNoControllerFound;
-                        return;
                     }
                     catch (Exception)
                     {
                         MessageBox.Show(uiStrings["MsgBoxReportGenError"].ToString(), "Spycheck", MessageBoxButton.OK, MessageBoxImage.Error);
                         tabControl.SelectedItem = tabBeforeEnablingPower;
-                        return;
                     }
                 }));
             }
@@ -139,8 +137,6 @@ namespace Spycheck
                     // Returns to the tab that was showing when RefreshSystemInfo started the power
                     // attempt, leaving the indeterminate Detecting tab.
                     tabControl.SelectedItem = tabBeforeEnablingPower;
-                    return;
-
                 }));
             }
             catch (WinRestartPendingException)
@@ -149,8 +145,6 @@ namespace Spycheck
                 {
                     MessageBox.Show(uiStrings["DetectingRestartPendingError"].ToString(), "Spycheck", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                     tabControl.SelectedItem = tabTbNoControllerFound;
-                    return;
-
                 }));
             }
             catch (TbPowerManControllerNotSupportedException)
@@ -159,8 +153,6 @@ namespace Spycheck
                 {
                     MessageBox.Show(uiStrings["DetectingControllerNotSupportedError"].ToString(), "Spycheck", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                     tabControl.SelectedItem = tabTbNoControllerFound;
-                    return;
-
                 }));
             }
             catch (Exception)
@@ -169,7 +161,6 @@ namespace Spycheck
                 {
                     MessageBox.Show(uiStrings["MsgBoxReportGenError"].ToString(), "Spycheck", MessageBoxButton.OK, MessageBoxImage.Error);
                     tabControl.SelectedItem = tabBeforeEnablingPower;
-                    return;
                 }));
             }
         }
